@@ -20,6 +20,8 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     private bool _isRefreshing;
     
     private string _ButtonTomorrowTitle;
+    // Scheme and host of the price server; ENERGYPRICES_URL points the app at another one.
+    private readonly string _serverUrl = Environment.GetEnvironmentVariable("ENERGYPRICES_URL") ?? "https://energyprices.evvira.nl";
     
     public event PropertyChangedEventHandler PropertyChanged;
     public MainViewModel()
@@ -72,13 +74,10 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
-        string url = "https://energyprices.evvira.nl/endpoint/energy/ne";
-        // This call sits outside the try, so HTTP and network errors are not turned into the
-        // status message below.
-        string response = await httpClient.GetStringAsync(url);
-
+        string url = $"{_serverUrl}/endpoint/energy/ne";
         try
         {
+            string response = await httpClient.GetStringAsync(url);
             // A null deserialisation result becomes an empty collection.
             var data = JsonSerializer.Deserialize<List<EnergyPrice>>(response);
             ElectricityData = new ObservableCollection<EnergyPrice>(data ?? new List<EnergyPrice>());
@@ -123,11 +122,10 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
-        string url = "https://energyprices.evvira.nl/endpoint/tomorrow";
-        string response = await httpClient.GetStringAsync(url);
-
+        string url = $"{_serverUrl}/endpoint/tomorrow";
         try
         {
+            string response = await httpClient.GetStringAsync(url);
             var data = JsonSerializer.Deserialize<List<EnergyPrice>>(response);
             ElectricityData = new ObservableCollection<EnergyPrice>(data ?? new List<EnergyPrice>());
 
@@ -157,10 +155,10 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
-        string url = "https://energyprices.evvira.nl/endpoint/energy/gas/ne";
-        string response = await httpClient.GetStringAsync(url);
+        string url = $"{_serverUrl}/endpoint/energy/gas/ne";
         try
         {
+            string response = await httpClient.GetStringAsync(url);
             var data = JsonSerializer.Deserialize<List<EnergyPrice>>(response);
             GasData = new ObservableCollection<EnergyPrice>(data ?? new List<EnergyPrice>());
 
@@ -265,9 +263,9 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
             p.GoedkoopsteBlokLabel = string.Empty;
         }
         p.ShowGraph = true;
-        OnPropertyChanged(nameof(Series));
-        OnPropertyChanged(nameof(XAxes));
-        OnPropertyChanged(nameof(YAxes));
+        OnPropertyChanged(nameof(Models.PageData.Series));
+        OnPropertyChanged(nameof(Models.PageData.XAxes));
+        OnPropertyChanged(nameof(Models.PageData.YAxes));
     }
     private void create_line_chart(PageData p, int currentTimeIndex, int bestStartIndex, int bestLength)
     {

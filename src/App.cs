@@ -1,0 +1,9 @@
+namespace EnergyPrices;
+
+public class App : Application
+{
+    protected override Window CreateWindow(IActivationState? activationState)
+    {
+        return new Window(new Views.Homepage());
+    }
+}
