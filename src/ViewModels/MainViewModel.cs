@@ -17,6 +17,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     private ObservableCollection<EnergyPrice> _gasData;
     private ObservableCollection<PageData> _pageData;
     private Timer _refreshTimer;
+    private CancellationTokenSource _scheduleCancellation;
     private bool _isRefreshing;
     
     private string _ButtonTomorrowTitle;
@@ -42,8 +43,15 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         TomorrowCommand = new Command(OnTommorow);
 
     }
-    private async Task ScheduleHourlyRefresh()
+    public async Task ScheduleHourlyRefresh()
     {
+        // A new schedule replaces a pending one, and Dispose cancels it.
+        _scheduleCancellation?.Cancel();
+        _scheduleCancellation = new CancellationTokenSource();
+        var cancellation = _scheduleCancellation.Token;
+        // The hourly ticks come on a thread-pool thread and are handed to the UI thread that
+        // scheduled them.
+        var dispatcher = Dispatcher.GetForCurrentThread();
         // Calculate time until next full hour
         var timeZone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Amsterdam");
         var localTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
@@ -53,16 +61,17 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
         var delay = nextHour - localTime; // Wait until full hour
 
-        await Task.Delay(delay); // Wait until next full hour
+        await Task.Delay(delay, cancellation); // Wait until next full hour
 
         // First update at the full hour
         await getEnergyDataAsync();
+        if (cancellation.IsCancellationRequested) return;
 
         // Set up recurring timer to run every hour
         _refreshTimer?.Dispose();
         // A due time of zero starts the first tick immediately, then every hour after it. The
         // callback discards the returned task.
-        _refreshTimer = new Timer(_ => getEnergyDataAsync(), null, TimeSpan.Zero, TimeSpan.FromHours(1));
+        _refreshTimer = new Timer(_ => dispatcher.Dispatch(() => getEnergyDataAsync()), null, TimeSpan.Zero, TimeSpan.FromHours(1));
     }
     public async Task getEnergyDataAsync()
     {
@@ -71,7 +80,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     }
     private async Task getElectricity()
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
         string url = $"{_serverUrl}/endpoint/energy/ne";
@@ -119,7 +128,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     }
     private async Task getElectricityTomorrow()
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
         string url = $"{_serverUrl}/endpoint/tomorrow";
@@ -127,6 +136,9 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             string response = await httpClient.GetStringAsync(url);
             var data = JsonSerializer.Deserialize<List<EnergyPrice>>(response);
+            // Until tomorrow's prices are published the list is empty: today's view stays and says
+            // they are not available.
+            if (data == null || data.Count == 0) throw new InvalidOperationException("No prices for tomorrow");
             ElectricityData = new ObservableCollection<EnergyPrice>(data ?? new List<EnergyPrice>());
 
             // Get the current time in Dutch timezone
@@ -152,7 +164,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     
     private async Task getGas()
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         httpClient.DefaultRequestHeaders.Add("Origin", "https://energy.evvira.nl");
 
         string url = $"{_serverUrl}/endpoint/energy/gas/ne";
@@ -584,9 +596,12 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     private void OnRefresh(object obj)
     {
         getEnergyDataAsync();
-        // Toggles the view according to CurrentDay as it stands at this moment. The fetch above is
-        // not awaited.
-        TomorrowCommand.Execute(null);
+        // The fetch above shows today again. Only tomorrow's view is toggled, back to today; the
+        // fetch above is not awaited.
+        if (PageData[0].CurrentDay == Models.PageData.e_current.tomorrow)
+        {
+            TomorrowCommand.Execute(null);
+        }
         IsRefreshing = false;
     }
 
@@ -622,6 +637,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     }
     public void Dispose()
     {
+        _scheduleCancellation?.Cancel();
         _refreshTimer?.Dispose();
     }
 }

@@ -16,6 +16,18 @@ public partial class Homepage : ContentPage
         this.BindingContext = new MainViewModel();
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+
+        // The view model is disposed when the page disappears, so its hourly refresh starts
+        // again here.
+        if (BindingContext is MainViewModel viewModel)
+        {
+            viewModel.ScheduleHourlyRefresh();
+        }
+    }
+
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
@@ -34,6 +46,7 @@ public partial class Homepage : ContentPage
         PageData pageData = viewModel.PageData[0];
         int index = point.Index;
         if (index < 0 || index >= viewModel.ElectricityData.Count) return;
+        _highlightedPoint = point;
         var time = viewModel.ElectricityData[index].Datetime.ToString("HH:mm");
         double sel_price = viewModel.ElectricityData[index].Price;
         pageData.TooltipText = $"⏰ {time} - 💰 €{sel_price:0.000}";
@@ -49,6 +62,8 @@ public partial class Homepage : ContentPage
         viewModel.OnPropertyChanged(nameof(viewModel.ElectricityData));
         viewModel.OnPropertyChanged(nameof(viewModel.PageData));
         await Task.Delay(2000); // display for 2s
+        // A later press keeps its own tooltip for its own 2s.
+        if (_highlightedPoint != point) return;
         pageData.IsTooltipVisible = false;
         viewModel.ElectricityData[index].IsSelected = false;
         viewModel.Update_E_Chart(pageData);

@@ -117,16 +117,33 @@ public class HomepageTests : IDisposable
         await Until(() => pageData.Title == "💡 Elektriciteit vandaag💡");
         Assert.Equal(Today, screen.ViewModel.ElectricityData.Select(e => e.Price));
         Assert.Equal("⚡ toon elektrictiteit morgen ⚡", screen.Button.Text);
+
+        // Before tomorrow's prices are published, today's view stays and says they are not available.
+        WriteData(Today, [1.15], []);
+        await Ui(screen, screen.Button.SendClicked);
+        await Until(() => pageData.StatusMessage == "⚠️ Elektraprijs niet beschikbaar");
+        Assert.Equal(("💡 Elektriciteit vandaag💡", Colors.DarkRed, Models.PageData.e_current.today), (pageData.Title, pageData.BackgroundColor, pageData.CurrentDay));
+        Assert.Equal(Today, screen.ViewModel.ElectricityData.Select(e => e.Price));
+        Assert.Equal("⚡ toon elektrictiteit morgen ⚡", screen.Button.Text);
     }
 
     [Fact]
-    public async Task Refresh_FromTomorrowGoesBackToToday()
+    public async Task Refresh_ShowsTodayRefreshed()
     {
         var screen = await Start();
         var pageData = screen.ViewModel.PageData[0];
+        var titles = new List<string>();
+        pageData.PropertyChanged += (_, e) => titles.Add(pageData.Title);
+        WriteData(Tomorrow, [1.15]);
+        await Ui(screen, () => screen.RefreshView.IsRefreshing = true);
+        await Until(() => pageData.ActualPrice == Tomorrow[AmsterdamNow().Hour]);
+        await Task.Delay(500);
+        Assert.DoesNotContain("💡 Elektriciteit morgen💡", titles);
+        Assert.Equal("⚡ toon elektrictiteit morgen ⚡", screen.Button.Text);
+
         await Ui(screen, screen.Button.SendClicked);
         await Until(() => pageData.Title == "💡 Elektriciteit morgen💡");
-
+        WriteData(Today, [1.15]);
         await Ui(screen, () => screen.RefreshView.IsRefreshing = true);
         await Until(() => pageData.Title == "💡 Elektriciteit vandaag💡");
         Assert.Equal(Today[AmsterdamNow().Hour], pageData.ActualPrice);
@@ -194,9 +211,9 @@ public class HomepageTests : IDisposable
 
     private static DateTime AmsterdamNow() => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Amsterdam"));
 
-    private void WriteData(double[] today, double[] gas)
+    private void WriteData(double[] today, double[] gas, double[] tomorrow = null)
     {
-        File.WriteAllText(_dataFile, JsonSerializer.Serialize(new { today, tomorrow = Tomorrow, gas }));
+        File.WriteAllText(_dataFile, JsonSerializer.Serialize(new { today, tomorrow = tomorrow ?? Tomorrow, gas }));
     }
 
     private static int FreePort()
