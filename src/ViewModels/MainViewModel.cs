@@ -141,10 +141,6 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
             if (data == null || data.Count == 0) throw new InvalidOperationException("No prices for tomorrow");
             ElectricityData = new ObservableCollection<EnergyPrice>(data ?? new List<EnergyPrice>());
 
-            // Get the current time in Dutch timezone
-            var timeZone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Amsterdam");
-            var localTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
-
             PageData[0].Title = "💡 Elektriciteit morgen💡";
             OnPropertyChanged(nameof(PageData));
 
